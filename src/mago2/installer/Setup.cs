@@ -96,7 +96,7 @@ internal static class SetupLauncher
 
                 Location = Point.Empty,
 
-                Size = new Size(320, 320)
+                Size = window.ClientSize
 
             };
 
